@@ -241,4 +241,85 @@ namespace VanillaItemTweaks.Uncommon {
             LanguageAPI.Add("ITEM_TPHEALINGNOVA_DESC", $"Release a <style=cIsHealing>healing nova</style> during holdout zones and boss fights, <style=cIsHealing>cleansing</style> and <style=cIsHealing>healing</style> all nearby allies for <style=cIsHealing>{_healFrac * 100}%</style> <style=cStack>(+{_healFrac * 100}% per stack)</style> of their maximum health every {_cooldown} seconds.");
         }
     }
+
+    /// <summary>
+    /// Pulses once when a holdout zone's generator starts, then times per daisy over the
+    /// charge, each pulse healing the configured fraction and cleansing.
+    /// </summary>
+    public static class LeptonDaisyBuff {
+        static int _pulseCount;
+        static float _healFrac;
+        static bool _cleanseDebuff;
+        static bool _cleanseProjectiles;
+        static bool _cleanseCooldown;
+
+        static Log _logger = new Log(nameof(LeptonDaisyBuff));
+
+        public static void Init(int pulseCount, float healFrac, bool cleanseDebuff, bool cleanseProjectiles, bool cleanseCooldown) {
+            _pulseCount = pulseCount;
+            _healFrac = healFrac;
+            _cleanseDebuff = cleanseDebuff;
+            _cleanseProjectiles = cleanseProjectiles;
+            _cleanseCooldown = cleanseCooldown;
+
+            try {
+                // heal once on holdout start
+                On.EntityStates.TeleporterHealNovaController.TeleporterHealNovaGeneratorMain.OnEnter += (orig, self) => {
+                    orig(self);
+                    self.Pulse();
+                };
+
+                // each daisy count read becomes times that count
+                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaGeneratorMain.FixedUpdate += (il) => {
+                    var cursor = new ILCursor(il);
+                    bool found = false;
+                    while (cursor.TryGotoNext(x => x.MatchCallOrCallvirt("RoR2.Util", "GetItemCountForTeam"))) {
+                        found = true;
+                        cursor.Index++;
+                        cursor.EmitDelegate<Func<int, int>>((itemCount) => _pulseCount * itemCount);
+                    }
+                    if (!found) {
+                        _logger.LogInstrNotFound(il);
+                    }
+                };
+
+                // the first float constant is the heal fraction
+                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.OnEnter += (il) => {
+                    var cursor = new ILCursor(il);
+                    if (!cursor.TryGotoNext(x => x.MatchLdcR4(out _))) {
+                        _logger.LogInstrNotFound(il);
+                    }
+                    else {
+                        cursor.Next.Operand = _healFrac;
+                    }
+                };
+
+                // add debuff cleansing, at the place the rework's hook uses
+                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.HealPulse.Update += (il) => {
+                    var cursor = new ILCursor(il);
+                    if (!cursor.TryGotoNext(x => x.MatchLdarg(out _), x => x.MatchLdloc(out _))) {
+                        _logger.LogInstrNotFound(il);
+                    }
+                    else {
+                        cursor.Index += 3;
+                        cursor.Emit(OpCodes.Ldloc_2);
+                        cursor.EmitDelegate<Action<HealthComponent>>((healthComponent) => {
+                            CleanseSystem.CleanseBodyServer(healthComponent.body, _cleanseDebuff, false, _cleanseCooldown, _cleanseDebuff, _cleanseDebuff, _cleanseProjectiles);
+                        });
+                    }
+                };
+
+                UpdateText();
+                _logger.LogInfo("Added Lepton Daisy Buff");
+            }
+            catch (Exception e) {
+                _logger.LogError(e.Message + " - " + e.StackTrace);
+            }
+        }
+
+        static void UpdateText() {
+            // With 2 and 0.35 this reads "3 (+2 per stack) times ... 35%".
+            LanguageAPI.Add("ITEM_TPHEALINGNOVA_DESC", $"Release a <style=cIsHealing>healing nova</style> {_pulseCount + 1} <style=cStack>(+{_pulseCount} per stack)</style> times during holdout zones, starting when the zone does, <style=cIsHealing>cleansing</style> and <style=cIsHealing>healing</style> all nearby allies for <style=cIsHealing>{_healFrac * 100}%</style> of their maximum health.");
+        }
+    }
 }
