@@ -108,7 +108,7 @@ namespace VanillaItemTweaks.Lunar
             LanguageAPI.Add("ITEM_SHIELDONLY_DESC", "<style=cIsHealing>Convert</style> all but <style=cIsHealing>1 health</style> into <style=cIsHealing>regenerating shields</style>. <style=cIsHealing>Gain " +
                 (_healthBoost * 100f) + "%</style> <style=cStack>(+" + (_healthBoost * 100f) + "% per stack)</style> <style=cIsHealing>maximum health</style>. Shields regenerate <style=cIsHealing>" +
                     (100f - (_regenSlow * 100f)) + "%</style> <style=cStack>(+" + (100f - (_regenSlow * 100f)) + "% per stack)</style> slower.");
-            LanguageAPI.Add("Item_SHIELDONLY_PICKUP", "Increases health and converts it all into shields, <style=cDeath>BUT shields regen slower.</stack>");
+            LanguageAPI.Add("ITEM_SHIELDONLY_PICKUP", "Increases health and converts it all into shields, <style=cDeath>BUT shields regen slower.</style>");
         }
     }
 }

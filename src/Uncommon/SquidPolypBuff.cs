@@ -22,13 +22,13 @@ namespace VanillaItemTweaks.Uncommon
         }
         private static Log _logger = new Log("SquidPolypBuff");
         private static BuffDef _debuffType;
+        private static DebuffType _debuffTypeEnum;
 
         public static void TryInit(ConfigFile configFile)
         {
             bool enabled = configFile.Bind<bool>("Squid Polyp Buff", "Enable Squid Polyp Buff", true, "Squid Polyp inflicts beetlejuice debuff.").Value;
-            // Resolved once at bind time; both the IL hook and the description read this cached
-            // BuffDef.
-            _debuffType = GetBuffDef(configFile.Bind<DebuffType>("Squid Polyp Buff", "Squid Polyp Debuff Type", DebuffType.Beetlejuice, "Squid Polyp inflicts this debuff on hit.").Value);
+            // Only the enum is read here; the BuffDef is resolved once game content has loaded.
+            _debuffTypeEnum = configFile.Bind<DebuffType>("Squid Polyp Buff", "Squid Polyp Debuff Type", DebuffType.Beetlejuice, "Squid Polyp inflicts this debuff on hit.").Value;
 
             if (enabled)
             {
@@ -85,6 +85,13 @@ namespace VanillaItemTweaks.Uncommon
         {
             try
             {
+                // Both the IL hook and the description read the resolved BuffDef, so the text is
+                // set once it exists.
+                RoR2Application.onLoad += delegate
+                {
+                    _debuffType = GetBuffDef(_debuffTypeEnum);
+                    UpdateText();
+                };
                 IL.RoR2.Orbs.SquidOrb.OnArrival += (il) =>
                 {
                     ILCursor cursor = new ILCursor(il);
@@ -104,7 +111,6 @@ namespace VanillaItemTweaks.Uncommon
                         healthComponent.body?.AddTimedBuff(_debuffType, 2f);
                     });
                 };
-                UpdateText();
                 _logger.LogInfo("Added Squid Polyp Buff");
             }
             catch (System.Exception e)
