@@ -1,7 +1,6 @@
 using MonoMod.Cil;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using MonoMod.Utils;
 using BepInEx.Logging;
 
 namespace VanillaItemTweaks

@@ -2,7 +2,6 @@ using BepInEx.Configuration;
 using MonoMod.Cil;
 using R2API;
 using RoR2;
-using RoR2.UI;
 using UnityEngine;
 
 namespace VanillaItemTweaks.Uncommon

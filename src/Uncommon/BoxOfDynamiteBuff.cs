@@ -1,7 +1,6 @@
 using BepInEx.Configuration;
 using MonoMod.Cil;
 using R2API;
-using RoR2.UI;
 using UnityEngine;
 
 namespace VanillaItemTweaks.Uncommon

@@ -5,7 +5,6 @@ using RoR2;
 using System;
 using UnityEngine;
 using UnityEngine.Networking;
-using HG;
 using R2API;
 
 namespace VanillaItemTweaks.Uncommon

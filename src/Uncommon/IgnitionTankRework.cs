@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using HG;
 using System.Collections;
 using R2API;
 namespace VanillaItemTweaks.Uncommon

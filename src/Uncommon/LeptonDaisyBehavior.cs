@@ -3,7 +3,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using R2API;
 using UnityEngine;
-using HG;
 using UnityEngine.Networking;
 using EntityStates.TeleporterHealNovaController;
 
