@@ -16,7 +16,6 @@ namespace VanillaItemTweaks.Uncommon
     class IgnitionTankBuff
     {
         private static Log _logger = new Log("IgnitionTankBuff");
-        private static float _damageMultiplier;
         private static int _extraStacks;
 
         public static void TryInit(ConfigFile configFile)
@@ -98,9 +97,9 @@ namespace VanillaItemTweaks.Uncommon
                                 _logger.LogDebug("ignitionTankCount: " + burnUpgraderCount);
                                 if (burnUpgraderCount > 0)
                                 {
-                                    // Grows linearly with tanks. With 2 tanks and a multiplier of
-                                    // 3, the scale is 7.
-                                    float burnDamageMul = 1f + burnUpgraderCount * _damageMultiplier;
+                                    // Grows linearly with tanks. With 2 tanks and 3 extra stacks,
+                                    // the scale is 7.
+                                    float burnDamageMul = 1f + burnUpgraderCount * _extraStacks;
                                     info.damageMultiplier *= burnDamageMul;
                                     // totalDamage is nullable and is scaled only when set.
                                     // damageMultiplier is always scaled.
