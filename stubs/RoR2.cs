@@ -1,4 +1,4 @@
-// Stand-in for the game (Risk of Rain 2's RoR2 and EntityStates), plain: the types and members that
+// Stand-in for the game (its RoR2 and EntityStates namespaces), plain: the types and members that
 // the plugin names, with their state in plain fields. Content is made once with distinct indices;
 // inventories count items and hand item behaviors to bodies; timed buffs, DOTs and rolls are kept
 // for real. Effects, sounds and notifications do no more than record what the host may check.
