@@ -24,8 +24,7 @@ public class CommonTests
         foreach (var body in new[] { holder, other }) { body.baseDamage = 10f; body.RecalculateStats(); }
         Assert.Equal(11.5f, holder.damage, 4);
         Assert.Equal(10f, other.damage);
-        // The text prints the kept fraction times 100: "15.000001" here, where .NET prints floats in full.
-        Assert.Contains($"and <style=cIsDamage>damage</style> by <style=cIsDamage>{0.15f * 100f}%</style>", Language.GetString("ITEM_WARDONLEVEL_DESC"));
+        Assert.Contains("and <style=cIsDamage>damage</style> by <style=cIsDamage>15%</style>", Language.GetString("ITEM_WARDONLEVEL_DESC"));
     }
 
     [Fact]
@@ -49,7 +48,7 @@ public class CommonTests
         var il = Host.Run(IL.RoR2.GlobalEventManager.ProcessHitEnemy, (OpCodes.Ldc_R4, 1.8f),
             (OpCodes.Ldsfld, typeof(RoR2Content.Items).GetField("StickyBomb")), (OpCodes.Ldc_R4, 1.8f), (OpCodes.Ldc_R4, 1.8f), OpCodes.Ret);
         Assert.Equal(new object[] { 1.8f, 2.4f, 1.8f }, new[] { il.Instrs[0].Operand, il.Instrs[2].Operand, il.Instrs[3].Operand });
-        Assert.Contains($"detonating for <style=cIsDamage>{2.4f * 100f}%</style> TOTAL damage", Language.GetString("ITEM_STICKYBOMB_DESC"));
+        Assert.Contains("detonating for <style=cIsDamage>240%</style> TOTAL damage", Language.GetString("ITEM_STICKYBOMB_DESC"));
     }
 
     [Fact]

@@ -15,8 +15,8 @@ namespace VanillaItemTweaks.Common
         public static void TryInit(ConfigFile configFile)
         {
             bool enabled = configFile.Bind<bool>("Mocha Rework", "Enable Mocha Rework", true, "Mocha speeds up sprinting.").Value;
-            // Stored as a fraction: 10 becomes 0.1.
-            _sprintSpeed = configFile.Bind<float>("Mocha Rework", "Mocha Sprint Speed", 10f, "Mocha raises speed while sprinting by X% (+X% per stack).").Value / 100f;
+            // Kept as a percent, so the text shows it as set.
+            _sprintSpeed = configFile.Bind<float>("Mocha Rework", "Mocha Sprint Speed", 10f, "Mocha raises speed while sprinting by X% (+X% per stack).").Value;
 
             if (enabled)
             {
@@ -33,7 +33,7 @@ namespace VanillaItemTweaks.Common
                     int itemCount = sender.inventory != null ? sender.inventory.GetItemCountEffective(DLC1Content.Items.AttackSpeedAndMoveSpeed) : 0;
                     if (sender.isSprinting && itemCount > 0)
                     {
-                        args.moveSpeedMultAdd += _sprintSpeed * itemCount;
+                        args.moveSpeedMultAdd += _sprintSpeed / 100f * itemCount;
                     }
                 };
                 UpdateText();
@@ -48,7 +48,7 @@ namespace VanillaItemTweaks.Common
         private static void UpdateText()
         {
             LanguageAPI.Add("ITEM_ATTACKSPEEDANDMOVESPEED_DESC", "Increases <style=cIsDamage>attack speed</style> by <style=cIsDamage>7.5%</style> <style=cStack>(+7.5% per stack)</style>. " +
-                "While sprinting, increases <style=cIsUtility>movement speed</style> by <style=cIsUtility>" + (_sprintSpeed * 100f) + "%</style> <style=cStack>(+" + (_sprintSpeed * 100f) + "% per stack)</style>.");
+                "While sprinting, increases <style=cIsUtility>movement speed</style> by <style=cIsUtility>" + _sprintSpeed + "%</style> <style=cStack>(+" + _sprintSpeed + "% per stack)</style>.");
         }
     }
 }

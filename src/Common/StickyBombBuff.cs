@@ -9,14 +9,14 @@ namespace VanillaItemTweaks.Common
     /// </summary>
     public static class StickyBombBuff
     {
-        private static float _damageCoeff;
+        private static float _damagePercent;
         private static Log _logger = new Log("StickyBombBuff");
 
         public static void TryInit(ConfigFile configFile)
         {
             bool enabled = configFile.Bind<bool>("Sticky Bomb Buff", "Enable Sticky Bomb Buff", true, "Sticky Bomb deals more damage.").Value;
-            // Percent to coefficient: 240 becomes 2.4.
-            _damageCoeff = configFile.Bind<float>("Sticky Bomb Buff", "Sticky Bomb Damage", 240f, "Sticky Bomb detonates for X% TOTAL damage. Default: 240. Vanilla: 180.").Value / 100f;
+            // Kept as a percent, so the text shows it as set; the IL takes it as a coefficient.
+            _damagePercent = configFile.Bind<float>("Sticky Bomb Buff", "Sticky Bomb Damage", 240f, "Sticky Bomb detonates for X% TOTAL damage. Default: 240. Vanilla: 180.").Value;
 
             if (enabled)
             {
@@ -38,7 +38,7 @@ namespace VanillaItemTweaks.Common
                         _logger.LogInstrNotFound(il);
                         return;
                     }
-                    cursor.Next.Operand = _damageCoeff;
+                    cursor.Next.Operand = _damagePercent / 100f;
                 };
                 UpdateText();
                 _logger.LogInfo("Added Sticky Bomb Buff");
@@ -51,7 +51,7 @@ namespace VanillaItemTweaks.Common
 
         private static void UpdateText()
         {
-            LanguageAPI.Add("ITEM_STICKYBOMB_DESC", "<style=cIsDamage>5%</style> <style=cStack>(+5% per stack)</style> chance on hit to attach a <style=cIsDamage>bomb</style> to an enemy, detonating for <style=cIsDamage>" + (_damageCoeff * 100f) + "%</style> TOTAL damage.");
+            LanguageAPI.Add("ITEM_STICKYBOMB_DESC", "<style=cIsDamage>5%</style> <style=cStack>(+5% per stack)</style> chance on hit to attach a <style=cIsDamage>bomb</style> to an enemy, detonating for <style=cIsDamage>" + _damagePercent + "%</style> TOTAL damage.");
         }
     }
 }

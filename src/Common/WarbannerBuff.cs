@@ -15,8 +15,8 @@ namespace VanillaItemTweaks.Common
         public static void TryInit(ConfigFile configFile)
         {
             bool enabled = configFile.Bind<bool>("Warbanner Buff", "Enable Warbanner Buff", true, "Warbanner also raises damage.").Value;
-            // Stored as a fraction: 15 becomes 0.15.
-            _damageBonus = configFile.Bind<float>("Warbanner Buff", "Warbanner Damage Bonus", 15f, "Warbanner raises damage by X%.").Value / 100f;
+            // Kept as a percent, so the text shows it as set.
+            _damageBonus = configFile.Bind<float>("Warbanner Buff", "Warbanner Damage Bonus", 15f, "Warbanner raises damage by X%.").Value;
 
             if (enabled)
             {
@@ -32,7 +32,7 @@ namespace VanillaItemTweaks.Common
                 {
                     if (sender.HasBuff(RoR2Content.Buffs.Warbanner))
                     {
-                        args.damageMultAdd += _damageBonus;
+                        args.damageMultAdd += _damageBonus / 100f;
                     }
                 };
                 UpdateText();
@@ -47,7 +47,7 @@ namespace VanillaItemTweaks.Common
         private static void UpdateText()
         {
             LanguageAPI.Add("ITEM_WARDONLEVEL_DESC", "On <style=cIsUtility>level up</style> or starting the <style=cIsUtility>Teleporter event</style>, drop a banner that strengthens all allies within <style=cIsUtility>16m</style> <style=cStack>(+8m per stack)</style>. " +
-                "Raise <style=cIsDamage>attack</style> and <style=cIsUtility>movement speed</style> by <style=cIsDamage>30%</style>, and <style=cIsDamage>damage</style> by <style=cIsDamage>" + (_damageBonus * 100f) + "%</style>.");
+                "Raise <style=cIsDamage>attack</style> and <style=cIsUtility>movement speed</style> by <style=cIsDamage>30%</style>, and <style=cIsDamage>damage</style> by <style=cIsDamage>" + _damageBonus + "%</style>.");
         }
     }
 }

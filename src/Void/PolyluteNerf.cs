@@ -9,14 +9,14 @@ namespace VanillaItemTweaks.Void
     /// </summary>
     public static class PolyluteNerf
     {
-        private static float _damageCoeff;
+        private static float _damagePercent;
         private static Log _logger = new Log("PolyluteNerf");
 
         public static void TryInit(ConfigFile configFile)
         {
             bool enabled = configFile.Bind<bool>("Polylute Nerf", "Enable Polylute Nerf", true, "Polylute deals less damage.").Value;
-            // Percent to coefficient: 40 becomes 0.4.
-            _damageCoeff = configFile.Bind<float>("Polylute Nerf", "Polylute Damage", 40f, "Polylute strikes for X% TOTAL damage. Default: 40. Vanilla: 60.").Value / 100f;
+            // Kept as a percent, so the text shows it as set; the IL takes it as a coefficient.
+            _damagePercent = configFile.Bind<float>("Polylute Nerf", "Polylute Damage", 40f, "Polylute strikes for X% TOTAL damage. Default: 40. Vanilla: 60.").Value;
 
             if (enabled)
             {
@@ -38,7 +38,7 @@ namespace VanillaItemTweaks.Void
                         _logger.LogInstrNotFound(il);
                         return;
                     }
-                    cursor.Next.Operand = _damageCoeff;
+                    cursor.Next.Operand = _damagePercent / 100f;
                 };
                 UpdateText();
                 _logger.LogInfo("Added Polylute Nerf");
@@ -51,7 +51,7 @@ namespace VanillaItemTweaks.Void
 
         private static void UpdateText()
         {
-            LanguageAPI.Add("ITEM_CHAINLIGHTNINGVOID_DESC", "<style=cIsDamage>25%</style> chance to fire <style=cIsDamage>lightning</style> for <style=cIsDamage>" + (_damageCoeff * 100f) + "%</style> TOTAL damage up to <style=cIsDamage>3</style> <style=cStack>(+3 per stack)</style> times. <style=cIsVoid>Corrupts all Ukuleles</style>.");
+            LanguageAPI.Add("ITEM_CHAINLIGHTNINGVOID_DESC", "<style=cIsDamage>25%</style> chance to fire <style=cIsDamage>lightning</style> for <style=cIsDamage>" + _damagePercent + "%</style> TOTAL damage up to <style=cIsDamage>3</style> <style=cStack>(+3 per stack)</style> times. <style=cIsVoid>Corrupts all Ukuleles</style>.");
         }
     }
 }
