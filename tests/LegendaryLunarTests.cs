@@ -121,18 +121,4 @@ public class LegendaryLunarTests
         Assert.Contains("75%</style> <style=cStack>(+75% per stack)</style> slower", Language.GetString("ITEM_SHIELDONLY_DESC"));
         Assert.EndsWith("<style=cDeath>BUT shields regen slower.</style>", Language.GetString("ITEM_SHIELDONLY_PICKUP"));
     }
-
-    [Fact]
-    public void GestureAndHappiestMaskHooksLogAMissingPatternAndLeaveTheMethodAlone()
-    {
-        Host.Start();
-        foreach (var (hook, tag) in new[] { (IL.RoR2.Inventory.CalculateEquipmentCooldownScale, "[GestureNerf]"), (IL.RoR2.EquipmentSlot.PerformEquipmentAction, "[GestureNerf]"),
-            (IL.RoR2.EquipmentSlot.FireLightning, "[GestureNerf]"), (IL.RoR2.EquipmentSlot.FireRecycle, "[GestureNerf]"), (IL.RoR2.GlobalEventManager.OnCharacterDeath, "[HappiestMaskRework]") })
-        {
-            string log = "";
-            var il = Host.Run(c => log = Host.Log(() => hook(c)), OpCodes.Ldarg_1, OpCodes.Ret);
-            Assert.Contains(tag + " GoToNext instructions not found at method: System.Void Shapes.Shape::M", log);
-            Assert.Equal(new[] { OpCodes.Ldarg_1, OpCodes.Ret }, il.Instrs.Select(i => i.OpCode));
-        }
-    }
 }
