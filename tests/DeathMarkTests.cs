@@ -12,8 +12,6 @@ public class DeathMarkTests
     private static readonly object[] Multipliers = { OpCodes.Ldloc_0, (OpCodes.Ldc_R4, 1.5f), OpCodes.Mul, OpCodes.Stloc_0,
         OpCodes.Ldloc_0, (OpCodes.Ldc_R4, 1.5f), OpCodes.Mul, OpCodes.Stloc_0, OpCodes.Ret };
 
-    private static string Ops(ILContext il) => string.Join(" ", il.Instrs.Select(i => i.OpCode));
-
     private static float[] Marks(CharacterBody body) =>
         body.timedBuffs.Where(b => b.buffIndex == RoR2Content.Buffs.DeathMark.buffIndex).Select(b => b.timer).ToArray();
 
@@ -30,12 +28,12 @@ public class DeathMarkTests
         var victim = Host.Body();
 
         var il = Host.Run(IL.RoR2.SetStateOnHurt.OnTakeDamageServer, (OpCodes.Ldstr, "b"), OpCodes.Ret);
-        Assert.Equal("ldarg.1 call ldstr ret", Ops(il));
+        Assert.Equal("ldarg.1 call ldstr ret", Host.Ops(il));
         Host.Delegate<Action<DamageReport>>(il)(new DamageReport { attacker = attacker.gameObject, victimBody = victim });
         Assert.Equal(new[] { 4f }, Marks(victim));
 
         il = HitEnemy();
-        Assert.Equal("ldarg.1 ldarg.2 call callvirt stloc.1 ldloc.2 ldarg.1 ldarg.2 call ldsfld callvirt brfalse ret", Ops(il));
+        Assert.Equal("ldarg.1 ldarg.2 call callvirt stloc.1 ldloc.2 ldarg.1 ldarg.2 call ldsfld callvirt brfalse ret", Host.Ops(il));
         var roll = Host.Delegate<Func<CharacterMaster, DamageInfo, GameObject, CharacterMaster>>(il);
         var sure = new DamageInfo { procCoefficient = float.PositiveInfinity };
         var unstunnable = Host.Body();
@@ -50,7 +48,7 @@ public class DeathMarkTests
         Assert.Equal(new[] { 4f, 8f }, Marks(victim));
         Assert.NotNull(victim.GetComponent(typeof(DeathMarkRework).Assembly.GetType("VanillaItemTweaks.Uncommon.DeathMarkBehavior")));
 
-        Assert.Equal("ret ldc.i4.4 ret", Ops(Host.Run(IL.RoR2.GlobalEventManager.ProcDeathMark, OpCodes.Ldc_I4_4, OpCodes.Ret)));
+        Assert.Equal("ret ldc.i4.4 ret", Host.Ops(Host.Run(IL.RoR2.GlobalEventManager.ProcDeathMark, OpCodes.Ldc_I4_4, OpCodes.Ret)));
         il = Host.Run(IL.RoR2.HealthComponent.TakeDamageProcess, Multipliers);
         Assert.Equal(new object[] { 1.5f, 1.35f }, il.Instrs.Where(i => i.OpCode == OpCodes.Ldc_R4).Select(i => i.Operand));
         Assert.StartsWith("Slowing enemies for 4 seconds", Language.GetString("ITEM_DEATHMARK_DESC"));
@@ -83,7 +81,7 @@ public class DeathMarkTests
     {
         Host.Start("[Death Mark Rework]\nEnable Death Mark Rework = false\n[Death Mark Buff]\nEnable Death Mark Buff = true\nDeath Mark Damage Boost = 20");
         var il = Host.Run(IL.RoR2.GlobalEventManager.ProcDeathMark, OpCodes.Ldc_I4_4, OpCodes.Ret);
-        Assert.Equal("ldc.i4.4 call ret", Ops(il));
+        Assert.Equal("ldc.i4.4 call ret", Host.Ops(il));
         Assert.Equal(3, Host.Delegate<Func<int, int>>(il)(4));
 
         il = Host.Run(IL.RoR2.HealthComponent.TakeDamageProcess, Multipliers);

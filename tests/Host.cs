@@ -90,6 +90,9 @@ static class Host
         return il;
     }
 
+    /// <summary>The method's opcodes, as one line.</summary>
+    public static string Ops(ILContext il) => string.Join(" ", il.Instrs.Select(i => i.OpCode));
+
     /// <summary>The n-th delegate that a hook emitted, for the test to call as the game's IL would.</summary>
     public static T Delegate<T>(ILContext il, int n = 0) => il.Instrs.Select(i => i.Operand).OfType<T>().ElementAt(n);
 

@@ -11,7 +11,6 @@ public class HuntersHarpoonTests
     private static readonly object Load = (OpCodes.Ldsfld, typeof(DLC1Content.Items).GetField("MoveSpeedOnKill"));
     private static readonly object Count = (OpCodes.Callvirt, typeof(Inventory).GetMethod("GetItemCountEffective"));
 
-    private static string Ops(ILContext il) => string.Join(" ", il.Instrs.Select(i => i.OpCode));
 
     private static float[] Speeds(CharacterBody body) =>
         body.timedBuffs.Where(b => b.buffIndex == DLC1Content.Buffs.KillMoveSpeed.buffIndex).Select(b => b.timer).ToArray();
@@ -21,7 +20,7 @@ public class HuntersHarpoonTests
     {
         Host.Start();
         var il = Host.Run(IL.RoR2.GlobalEventManager.OnCharacterDeath, OpCodes.Ldloc_0, Load, Count, OpCodes.Stloc_1, OpCodes.Ret);
-        Assert.Equal("ldloc.0 ldsfld callvirt ldc.i4.0 mul stloc.1 ret", Ops(il));
+        Assert.Equal("ldloc.0 ldsfld callvirt ldc.i4.0 mul stloc.1 ret", Host.Ops(il));
 
         var body = Host.Body(Harpoon, Harpoon);
         SkillLocator skills = body.skillLocator;
@@ -51,7 +50,7 @@ public class HuntersHarpoonTests
         Host.Start("[Hunters Harpoon Rework]\nEnable Hunters Harpoon Rework = false\n[Hunters Harpoon Buff]\nEnable Hunters Harpoon Buff = true");
         var il = Host.Run(IL.RoR2.GlobalEventManager.OnCharacterDeath, Load, Count, OpCodes.Stloc_1, OpCodes.Ldloc_1, OpCodes.Ldc_I4_0,
             (OpCodes.Ble, 9), OpCodes.Ldc_I4_1, (OpCodes.Callvirt, typeof(CharacterBody).GetMethod("AddTimedBuff")), OpCodes.Pop, OpCodes.Ret);
-        Assert.Equal("ldsfld callvirt stloc.1 ldloc.1 call ldc.i4.0 ble ldc.i4.1 callvirt pop ldarg.1 call ret", Ops(il));
+        Assert.Equal("ldsfld callvirt stloc.1 ldloc.1 call ldc.i4.0 ble ldc.i4.1 callvirt pop ldarg.1 call ret", Host.Ops(il));
         Assert.Equal(0, Host.Delegate<Func<int, int>>(il)(2));
 
         var killer = Host.Body(Harpoon, Harpoon);
