@@ -11,7 +11,6 @@ public class HuntersHarpoonTests
     private static readonly object Load = (OpCodes.Ldsfld, typeof(DLC1Content.Items).GetField("MoveSpeedOnKill"));
     private static readonly object Count = (OpCodes.Callvirt, typeof(Inventory).GetMethod("GetItemCountEffective"));
 
-
     private static float[] Speeds(CharacterBody body) =>
         body.timedBuffs.Where(b => b.buffIndex == DLC1Content.Buffs.KillMoveSpeed.buffIndex).Select(b => b.timer).ToArray();
 
