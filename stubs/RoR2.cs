@@ -16,8 +16,8 @@ namespace RoR2
     public enum ItemIndex { None = -1 }
     public enum BuffIndex { None = -1 }
     public enum BodyIndex { None = -1 }
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
-    public enum ItemTag { Any, Damage, Healing, Utility, BrotherBlacklist, PriorityScrap }
+    public enum TeamIndex { None = -1, Player = 1 }
+    public enum ItemTag { BrotherBlacklist, PriorityScrap }
 
     public class ItemDef
     {
@@ -286,8 +286,7 @@ namespace RoR2
         Nullify = 1 << 1,
         Freeze2s = 1 << 2,
         Shock5s = 1 << 3,
-        CrippleOnHit = 1 << 4,
-        BypassArmor = 1 << 5
+        CrippleOnHit = 1 << 4
     }
 
     public struct DamageTypeCombo
@@ -375,7 +374,7 @@ namespace RoR2
 
     public static class CharacterMasterNotificationQueue
     {
-        public enum TransformationType { Default, ScrapGreenToYellow }
+        public enum TransformationType { ScrapGreenToYellow }
 
         public static readonly List<(CharacterMaster master, ItemIndex from, ItemIndex to, TransformationType type)> sent =
             new List<(CharacterMaster, ItemIndex, ItemIndex, TransformationType)>();
