@@ -13,7 +13,7 @@ public class LegendaryLunarTests
     {
         Host.Start();
         Assert.Contains(ItemTag.BrotherBlacklist, RoR2Content.Items.GhostOnKill.tags);
-        Assert.Contains(ItemTag.PriorityScrap, RoR2Content.Items.GhostOnKill.tags);
+        Assert.DoesNotContain(ItemTag.PriorityScrap, RoR2Content.Items.GhostOnKill.tags);
         var il = Host.Run(IL.RoR2.GlobalEventManager.OnCharacterDeath, (OpCodes.Ldc_R4, 7f), OpCodes.Nop, OpCodes.Nop, OpCodes.Nop, OpCodes.Nop,
             OpCodes.Dup, OpCodes.Ldloc_0, OpCodes.Ldloc_1, OpCodes.Ldloc_2, OpCodes.Pop, OpCodes.Ldarg_2, OpCodes.Ldarg_0, OpCodes.Ldarg_3, OpCodes.Ret);
         Assert.Equal(new[] { OpCodes.Ldarg_1, OpCodes.Call, OpCodes.Dup, OpCodes.Ldloc_0, OpCodes.Ldloc_1, OpCodes.Pop, OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Call, OpCodes.Ret },

@@ -37,7 +37,7 @@ public static class HappiestMaskRework
             RoR2Application.onLoad += delegate
             {
                 var tagsList = RoR2Content.Items.GhostOnKill.tags.ToList();
-                tagsList.Add(ItemTag.PriorityScrap); // Make it get removed
+                tagsList.Add(ItemTag.BrotherBlacklist); // Keep it from the final boss's item theft
                 // The tags array is replaced with an extended copy. This runs on load, once item
                 // definitions exist.
                 RoR2Content.Items.GhostOnKill.tags = tagsList.ToArray(); 

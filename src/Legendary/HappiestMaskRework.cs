@@ -11,7 +11,7 @@ namespace VanillaItemTweaks.Legendary
 {
     /// <summary>
     /// Limits Happiest Mask to one ghost per holder at a time, sets the ghost's damage by mask
-    /// count, and adds the BrotherBlacklist and PriorityScrap tags.
+    /// count, and adds the BrotherBlacklist tag.
     /// </summary>
     public static class HappiestMaskRework
     {
@@ -40,7 +40,6 @@ namespace VanillaItemTweaks.Legendary
                     // because arrays are fixed-size.
                     var tags = RoR2Content.Items.GhostOnKill.tags.ToList();
                     tags.Add(ItemTag.BrotherBlacklist);
-                    tags.Add(ItemTag.PriorityScrap);
                     RoR2Content.Items.GhostOnKill.tags = tags.ToArray();
                 };
                 IL.RoR2.GlobalEventManager.OnCharacterDeath += (il) =>
