@@ -58,13 +58,13 @@ public class LegendaryLunarTests
     }
 
     [Fact]
-    public void GestureHalvesCooldownsAndAMisfireSpendsAChargeAndPlaysTheFailSound()
+    public void GestureCutsCooldownsByTheConfiguredPercentAndAMisfireSpendsAChargeAndPlaysTheFailSound()
     {
-        Host.Start("[Gesture of the Drowned Nerf]\nGesture Misfire Chance = 100");
+        Host.Start("[Gesture of the Drowned Nerf]\nGesture Misfire Chance = 100\n[Gesture of the Dronwed Nerf]\nGesture Cooldown Reduction = 25");
         EntitySoundManager.played.Clear();
         var il = Host.Run(IL.RoR2.Inventory.CalculateEquipmentCooldownScale, (OpCodes.Ldc_R4, 0.85f), (OpCodes.Ldc_R4, 0.85f), OpCodes.Ret);
-        Assert.Equal(0.5f, il.Instrs[0].Operand);
-        Assert.Equal(0.5f, il.Instrs[1].Operand);
+        Assert.Equal(0.75f, il.Instrs[0].Operand);
+        Assert.Equal(0.75f, il.Instrs[1].Operand);
 
         il = Host.Run(IL.RoR2.EquipmentSlot.PerformEquipmentAction, OpCodes.Ldnull, (OpCodes.Brtrue, 3), OpCodes.Ldc_I4_0, OpCodes.Ret);
         Assert.Equal(new[] { OpCodes.Ldnull, OpCodes.Ldarg_0, OpCodes.Ldarg_1, OpCodes.Call, OpCodes.Brtrue }, il.Instrs.Take(5).Select(i => i.OpCode));
@@ -91,7 +91,7 @@ public class LegendaryLunarTests
             Assert.False(Host.Delegate<Func<EquipmentSlot, bool>>(il)(slot));
         }
         Assert.Equal(-2, slot.inventory.equipmentCharges);
-        Assert.Contains("by <style=cIsUtility>50%</style>", Language.GetString("ITEM_AUTOCASTEQUIPMENT_DESC"));
+        Assert.Contains("by <style=cIsUtility>25%</style>", Language.GetString("ITEM_AUTOCASTEQUIPMENT_DESC"));
         Assert.Contains("with a <style=cIsUtility>100%</style>", Language.GetString("ITEM_AUTOCASTEQUIPMENT_DESC"));
     }
 

@@ -47,11 +47,11 @@ public static class GestureNerf
                     _logger.LogInstrNotFound(il);
                     return;
                 }
-                // Both matched constants get the same fraction, so the default of 50 gives the 0.5
-                // each had before.
-                c.Next.Operand = _cooldownReduction;
+                // Both matched constants get the cooldown left after the reduction, so the default
+                // of 50 gives the 0.5 each had before.
+                c.Next.Operand = 1f - _cooldownReduction;
                 c.Index++;
-                c.Next.Operand = _cooldownReduction;
+                c.Next.Operand = 1f - _cooldownReduction;
             };
 
             // Misfire chance on equipment activation

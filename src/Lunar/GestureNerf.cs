@@ -42,7 +42,7 @@ namespace VanillaItemTweaks.Lunar
                 {
                     ILCursor cursor = new ILCursor(il);
                     // Both adjacent float constants in the cooldown scale are overwritten with the
-                    // same fraction, e.g. 0.5 for the default 50%.
+                    // cooldown left after the reduction, e.g. 0.5 for the default 50%.
                     if(!cursor.TryGotoNext(
                         x => x.MatchLdcR4(out _),
                         x => x.MatchLdcR4(out _)))
@@ -50,9 +50,9 @@ namespace VanillaItemTweaks.Lunar
                         _logger.LogInstrNotFound(il);
                         return;
                     }
-                    cursor.Next.Operand = _cooldownReduction;
+                    cursor.Next.Operand = 1f - _cooldownReduction;
                     cursor.Index++;
-                    cursor.Next.Operand = _cooldownReduction;
+                    cursor.Next.Operand = 1f - _cooldownReduction;
                 };
 
                 IL.RoR2.EquipmentSlot.PerformEquipmentAction += (il) =>
