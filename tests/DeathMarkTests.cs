@@ -21,7 +21,7 @@ public class DeathMarkTests
         (OpCodes.Callvirt, typeof(CharacterBody).GetMethod("HasBuff")), (OpCodes.Brfalse, 6), OpCodes.Ret);
 
     [Fact]
-    public void DeathMarkReworkMarksOnHurtOnStunRollsAndOnHardCcAndBoostsOnlyTheSecondMultiplier()
+    public void DeathMarkReworkMarksPerStackOnHurtOnStunRollsAndOnHardCcAndBoostsOnlyTheSecondMultiplier()
     {
         Host.Start();
         var attacker = Host.Body(RoR2Content.Items.DeathMark, RoR2Content.Items.DeathMark, RoR2Content.Items.StunChanceOnHit);
@@ -30,7 +30,7 @@ public class DeathMarkTests
         var il = Host.Run(IL.RoR2.SetStateOnHurt.OnTakeDamageServer, (OpCodes.Ldstr, "b"), OpCodes.Ret);
         Assert.Equal("ldarg.1 call ldstr ret", Host.Ops(il));
         Host.Delegate<Action<DamageReport>>(il)(new DamageReport { attacker = attacker.gameObject, victimBody = victim });
-        Assert.Equal(new[] { 4f }, Marks(victim));
+        Assert.Equal(new[] { 8f }, Marks(victim));
 
         il = HitEnemy();
         Assert.Equal("ldarg.1 ldarg.2 call callvirt stloc.1 ldloc.2 ldarg.1 ldarg.2 call ldsfld callvirt brfalse ret", Host.Ops(il));
@@ -38,14 +38,14 @@ public class DeathMarkTests
         var sure = new DamageInfo { procCoefficient = float.PositiveInfinity };
         var unstunnable = Host.Body();
         Assert.Same(attacker.master, roll(attacker.master, sure, unstunnable.gameObject));
-        Assert.Equal(new[] { 4f }, Marks(unstunnable));
+        Assert.Equal(new[] { 8f }, Marks(unstunnable));
         var stunnable = Host.Body();
         stunnable.gameObject.AddComponent<SetStateOnHurt>();
         roll(attacker.master, sure, stunnable.gameObject);
         Assert.Empty(Marks(stunnable));
 
         Host.Delegate<Action<DamageInfo, GameObject>>(il)(new DamageInfo { attacker = attacker.gameObject, damageType = DamageType.Stun1s }, victim.gameObject);
-        Assert.Equal(new[] { 4f, 8f }, Marks(victim));
+        Assert.Equal(new[] { 8f, 8f }, Marks(victim));
         Assert.NotNull(victim.GetComponent(typeof(DeathMarkRework).Assembly.GetType("VanillaItemTweaks.Uncommon.DeathMarkBehavior")));
 
         Assert.Equal("ret ldc.i4.4 ret", Host.Ops(Host.Run(IL.RoR2.GlobalEventManager.ProcDeathMark, OpCodes.Ldc_I4_4, OpCodes.Ret)));

@@ -49,7 +49,7 @@ namespace VanillaItemTweaks.Uncommon
                     {
                         if (dmgRep.attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.DeathMark) > 0)
                         {
-                            dmgRep.victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration);
+                            dmgRep.victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * dmgRep.attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.DeathMark));
                         }
                     });
                 };
@@ -86,7 +86,7 @@ namespace VanillaItemTweaks.Uncommon
                             && Util.CheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(SetStateOnHurt.stunChanceOnHitBaseChancePercent * chronobauble * dmgInfo.procCoefficient), master))
                         {
                             EffectManager.SimpleImpactEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/ImpactStunGrenade"), dmgInfo.position, -dmgInfo.force, transmit: true);
-                            obj.GetComponent<CharacterBody>().AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration);
+                            obj.GetComponent<CharacterBody>().AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * inventory.GetItemCountEffective(RoR2Content.Items.DeathMark));
                         }
 
                         return master;
