@@ -32,8 +32,10 @@ namespace VanillaItemTweaks.Uncommon
                         x => x.MatchCallOrCallvirt<RoR2.Inventory>("GetActiveEquipment")
                     ))
                     {
-                        c.Index += 1;
+                        _logger.LogInstrNotFound(il);
+                        return;
                     }
+                    c.Index += 1;
 
                     c.Emit(OpCodes.Ldarg_0);
                     c.EmitDelegate<Func<CharacterBody, CharacterBody>>((body) =>
