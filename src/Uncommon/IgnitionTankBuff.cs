@@ -84,9 +84,9 @@ namespace VanillaItemTweaks.Uncommon
                         c.EmitDelegate<Func<InflictDotInfo, InflictDotInfo>>(
                             (info) => 
                             {
-                                var attackerBody = info.attackerObject.GetComponent<CharacterBody>();
-                                // If the attacker has no body or inventory, the info is returned
-                                // unchanged and written back as is.
+                                var attackerBody = info.attackerObject ? info.attackerObject.GetComponent<CharacterBody>() : null;
+                                // If there is no attacker, or it has no body or inventory, the info
+                                // is returned unchanged and written back as is.
                                 if (attackerBody == null) return info;
                                 _logger.LogDebug("Found body");
                                 var attackerInventory = attackerBody.inventory;
