@@ -47,9 +47,10 @@ namespace VanillaItemTweaks.Uncommon
                     c.Emit(OpCodes.Ldarg_1); // DamageReport dmgRep
                     c.EmitDelegate<Action<DamageReport>>((dmgRep) =>
                     {
-                        if (dmgRep.attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.DeathMark) > 0)
+                        int deathMarkCount = dmgRep.attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.DeathMark);
+                        if (deathMarkCount > 0)
                         {
-                            dmgRep.victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * dmgRep.attackerMaster.inventory.GetItemCountEffective(RoR2Content.Items.DeathMark));
+                            dmgRep.victimBody.AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * deathMarkCount);
                         }
                     });
                 };
@@ -75,18 +76,19 @@ namespace VanillaItemTweaks.Uncommon
                     {
                         Inventory inventory = master.inventory;
                         int chronobauble = inventory.GetItemCountEffective(RoR2Content.Items.StunChanceOnHit);
+                        int deathMarkCount = inventory.GetItemCountEffective(RoR2Content.Items.DeathMark);
 
                         // This only rolls for victims without SetStateOnHurt, which the
                         // stun-on-hit item cannot stun, so they are marked instead. The chance
                         // grows with StunChanceOnHit count times the proc coefficient before
                         // conversion. For example, 2 items at proc 0.5 give the same raw percent
                         // as 1 item at proc 1.
-                        if (inventory.GetItemCountEffective(RoR2Content.Items.DeathMark) > 0 && chronobauble > 0
+                        if (deathMarkCount > 0 && chronobauble > 0
                             && obj.GetComponent<SetStateOnHurt>() == null
                             && Util.CheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(SetStateOnHurt.stunChanceOnHitBaseChancePercent * chronobauble * dmgInfo.procCoefficient), master))
                         {
                             EffectManager.SimpleImpactEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/ImpactStunGrenade"), dmgInfo.position, -dmgInfo.force, transmit: true);
-                            obj.GetComponent<CharacterBody>().AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * inventory.GetItemCountEffective(RoR2Content.Items.DeathMark));
+                            obj.GetComponent<CharacterBody>().AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * deathMarkCount);
                         }
 
                         return master;
