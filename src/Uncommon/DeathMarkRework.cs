@@ -35,7 +35,7 @@ namespace VanillaItemTweaks.Uncommon
                 {
                     ILCursor c = new ILCursor(il);
                     // 0x01ECB 289   - IL_05C9: ldstr RoR2.DLC2Content/Buffs, GetBuff
-                    if (!(c.TryGotoNext(x => x.MatchLdstr(out string string1)
+                    if (!(c.TryGotoNext(x => x.MatchLdstr(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);
@@ -61,7 +61,7 @@ namespace VanillaItemTweaks.Uncommon
 
                     // 0x01129 240   - IL_03D0: callvirt instance class RoR2.Inventory RoR2.CharacterMaster::get_inventory()
                     if (!(c.TryGotoNext(x => x.MatchCallOrCallvirt<RoR2.CharacterMaster>("get_inventory"),
-                        x => x.MatchStloc(out int number)
+                        x => x.MatchStloc(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);
@@ -97,10 +97,10 @@ namespace VanillaItemTweaks.Uncommon
                     // The emit goes after the ldloc, between it and the EliteBeadCorruption load.
                     // The Action pops only its own two arguments, so the loaded body is still
                     // there for HasBuff.
-                    if (!(c.TryGotoNext(x => x.MatchLdloc(out int number),
+                    if (!(c.TryGotoNext(x => x.MatchLdloc(out _),
                         x => x.MatchLdsfld("RoR2.DLC2Content/Buffs", "EliteBeadCorruption"),
                         x => x.MatchCallOrCallvirt("RoR2.CharacterBody", "HasBuff"),
-                        x => x.MatchBrfalse(out ILLabel label1)
+                        x => x.MatchBrfalse(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);
@@ -154,10 +154,10 @@ namespace VanillaItemTweaks.Uncommon
                     //  0x04A84 431   - IL_0B13: ldc.r4 1.5
                     //  0x04A89 432   - IL_0B18: mul
                     //  0x04A8A 433   - IL_0B19: stloc.0
-                    if (!(c.TryGotoNext(x => x.MatchLdloc(out int number),
+                    if (!(c.TryGotoNext(x => x.MatchLdloc(out _),
                         x => x.MatchLdcR4(1.5f),
                         x => x.MatchMul(),
-                        x => x.MatchStloc(out int number1)
+                        x => x.MatchStloc(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);
@@ -167,10 +167,10 @@ namespace VanillaItemTweaks.Uncommon
                     //  0x04C68 456   - IL_0CF7: ldc.r4 1.5
                     //  0x04C6D 457   - IL_0CFC: mul
                     //  0x04C6E 458   - IL_0CFD: stloc.0
-                    if (!(c.TryGotoNext(x => x.MatchLdloc(out int number),
+                    if (!(c.TryGotoNext(x => x.MatchLdloc(out _),
                         x => x.MatchLdcR4(1.5f),
                         x => x.MatchMul(),
-                        x => x.MatchStloc(out int number1)
+                        x => x.MatchStloc(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);

@@ -49,7 +49,7 @@ namespace VanillaItemTweaks.Uncommon
                     });
 
                     if (!c.TryGotoNext(x => x.MatchLdcI4(1),
-                        x => x.MatchCallOrCallvirt(out MethodReference methodReference)
+                        x => x.MatchCallOrCallvirt(out _)
                     ))
                     {
                         _logger.LogInstrNotFound(il);
@@ -108,7 +108,7 @@ namespace VanillaItemTweaks.Uncommon
                     // 0x0081A 224   - IL_02BB: callvirt instance class RoR2.Inventory RoR2.CharacterMaster::get_inventory()
                     // 0x0081E 225   - IL_02BF: stloc.1
                     if (!(c.TryGotoNext(x => x.MatchCallOrCallvirt<RoR2.CharacterMaster>("get_inventory"),
-                        x => x.MatchStloc(out int number)
+                        x => x.MatchStloc(out _)
                     )))
                     {
                         _logger.LogInstrNotFound(il);

@@ -26,8 +26,8 @@ namespace VanillaItemTweaks.Uncommon
                     // 0x03D48 634   - IL_176B: ldarg.0      // this
                     // 0x03D49 635   - IL_176C: call         instance class RoR2.Inventory RoR2.CharacterBody::get_inventory()
                     // 0x03D4E 640   - IL_1771: callvirt     instance class RoR2.EquipmentDef RoR2.Inventory::GetActiveEquipment()
-                    if (!c.TryGotoNext(x => x.MatchLdarg(out int number),
-                        x => x.MatchLdarg(out int number),
+                    if (!c.TryGotoNext(x => x.MatchLdarg(out _),
+                        x => x.MatchLdarg(out _),
                         x => x.MatchCallOrCallvirt<RoR2.CharacterBody>("get_inventory"),
                         x => x.MatchCallOrCallvirt<RoR2.Inventory>("GetActiveEquipment")
                     ))
@@ -69,7 +69,7 @@ namespace VanillaItemTweaks.Uncommon
                 {
                     ILCursor c = new ILCursor(il);
                     c.TryGotoNext(x => x.MatchCallOrCallvirt<RoR2.CharacterMaster>("get_inventory"),
-                        x => x.MatchStloc(out int number)
+                        x => x.MatchStloc(out _)
                     );
 
                     c.Emit(OpCodes.Ldarg_1);
