@@ -9,7 +9,7 @@ namespace VanillaItemTweaks.Uncommon
     {
         public static void TryInit(ConfigFile configFile)
         {
-            bool enabledBuff = configFile.Bind<bool>(
+            bool enabledRework = configFile.Bind<bool>(
                 "Death Mark Rework",
                 "Enable Death Mark Rework",
                 true,
@@ -37,7 +37,7 @@ namespace VanillaItemTweaks.Uncommon
                 35f,
                 "Death Mark increases damage to target by X%.")
                 .Value / 100f + 1f;
-            bool enabledFix = configFile.Bind<bool>(
+            bool enabledBuff = configFile.Bind<bool>(
                 "Death Mark Buff",
                 "Enable Death Mark Buff",
                 false,
@@ -45,7 +45,7 @@ namespace VanillaItemTweaks.Uncommon
                 .Value;
             // This key lives under its own section, so the buff keeps a value separate from the
             // rework's.
-            float _damageMultiplier = configFile
+            float buffDamageMultiplier = configFile
                 .Bind<float>(
                 "Death Mark Buff",
                 "Death Mark Damage Boost",
@@ -62,13 +62,13 @@ namespace VanillaItemTweaks.Uncommon
 
             // The rework wins when both are enabled. The buff applies only when the rework is off,
             // but both sections are still bound.
-            if (enabledBuff)
+            if (enabledRework)
             {
                 DeathMarkRework.Init(duration, buildupDuration, damageMultiplier);
             }
-            else if (enabledFix)
+            else if (enabledBuff)
             {
-                DeathMarkFix.Init(_damageMultiplier, debuffCount);
+                DeathMarkFix.Init(buffDamageMultiplier, debuffCount);
             }
         }
     }

@@ -23,10 +23,10 @@ namespace VanillaItemTweaks.Uncommon
         /// The hook delegates and ReplaceText read these static fields, so they are stored before
         /// any hook is added.
         /// </summary>
-        public static void Init(float duration, float slowBulidUpDuration, float damageMultiplier)
+        public static void Init(float duration, float slowBuildUpDuration, float damageMultiplier)
         {
             _duration = duration;
-            _slowBuildUpDuration = slowBulidUpDuration;
+            _slowBuildUpDuration = slowBuildUpDuration;
             _damageMultiplier = damageMultiplier;
 
             try
@@ -75,7 +75,7 @@ namespace VanillaItemTweaks.Uncommon
                     c.EmitDelegate<Func<CharacterMaster, DamageInfo, GameObject, CharacterMaster>>((master, dmgInfo, obj) =>
                     {
                         Inventory inventory = master.inventory;
-                        int chronobauble = inventory.GetItemCountEffective(RoR2Content.Items.StunChanceOnHit);
+                        int stunChanceOnHitCount = inventory.GetItemCountEffective(RoR2Content.Items.StunChanceOnHit);
                         int deathMarkCount = inventory.GetItemCountEffective(RoR2Content.Items.DeathMark);
 
                         // This only rolls for victims without SetStateOnHurt, which the
@@ -83,9 +83,9 @@ namespace VanillaItemTweaks.Uncommon
                         // grows with StunChanceOnHit count times the proc coefficient before
                         // conversion. For example, 2 items at proc 0.5 give the same raw percent
                         // as 1 item at proc 1.
-                        if (deathMarkCount > 0 && chronobauble > 0
+                        if (deathMarkCount > 0 && stunChanceOnHitCount > 0
                             && obj.GetComponent<SetStateOnHurt>() == null
-                            && Util.CheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(SetStateOnHurt.stunChanceOnHitBaseChancePercent * chronobauble * dmgInfo.procCoefficient), master))
+                            && Util.CheckRoll(Util.ConvertAmplificationPercentageIntoReductionPercentage(SetStateOnHurt.stunChanceOnHitBaseChancePercent * stunChanceOnHitCount * dmgInfo.procCoefficient), master))
                         {
                             EffectManager.SimpleImpactEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/ImpactStunGrenade"), dmgInfo.position, -dmgInfo.force, transmit: true);
                             obj.GetComponent<CharacterBody>().AddTimedBuff(RoR2Content.Buffs.DeathMark, _duration * deathMarkCount);

@@ -60,17 +60,17 @@ namespace VanillaItemTweaks.Uncommon
                     origin = body.corePosition
                 };
                 CharacterMotor characterMotor = body.characterMotor;
-                bool hasEffectiveAuthority = false;
+                bool rotationSet = false;
                 if (characterMotor)
                 {
                     Vector3 moveDirection = characterMotor.moveDirection;
                     if (moveDirection != new Vector3(0, 0, 0))
                     {
                         effectData.rotation = Util.QuaternionSafeLookRotation(moveDirection);
-                        hasEffectiveAuthority = true;
+                        rotationSet = true;
                     }
                 }
-                if (!hasEffectiveAuthority)
+                if (!rotationSet)
                     effectData.rotation = body.transform.rotation;
 
                 EffectManager.SpawnEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/MoveSpeedOnKillActivate"), effectData, transmit: true);

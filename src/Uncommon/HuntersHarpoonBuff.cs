@@ -64,8 +64,8 @@ namespace VanillaItemTweaks.Uncommon
                     c.EmitDelegate<Action<DamageReport>>((damageReport) =>
                     {
                         CharacterBody attackerBody = damageReport.attackerBody;
-                        int smsInventoryCount = attackerBody.inventory.GetItemCountEffective(DLC1Content.Items.MoveSpeedOnKill);
-                        if (smsInventoryCount > 0)
+                        int harpoonCount = attackerBody.inventory.GetItemCountEffective(DLC1Content.Items.MoveSpeedOnKill);
+                        if (harpoonCount > 0)
                         {
                             // Existing speed buffs are cleared first so the new set replaces them
                             // rather than piling up. For example, duration 2, 2 items and 4 stacks
@@ -73,7 +73,7 @@ namespace VanillaItemTweaks.Uncommon
                             attackerBody.ClearTimedBuffs(DLC1Content.Buffs.KillMoveSpeed);
                             for (int i = 0; i < _harpoonStacks; i++)
                             {
-                                attackerBody?.AddTimedBuff(DLC1Content.Buffs.KillMoveSpeed, _buffDuration * smsInventoryCount * (float)Math.Pow(0.75, i));
+                                attackerBody?.AddTimedBuff(DLC1Content.Buffs.KillMoveSpeed, _buffDuration * harpoonCount * (float)Math.Pow(0.75, i));
                             }
 
                             // Nice flashy effect
@@ -82,19 +82,19 @@ namespace VanillaItemTweaks.Uncommon
                                 origin = attackerBody.corePosition
                             };
                             CharacterMotor characterMotor = attackerBody.characterMotor;
-                            bool hasEffectiveAuthority = false;
+                            bool rotationSet = false;
                             if (characterMotor)
                             {
                                 Vector3 moveDirection = characterMotor.moveDirection;
                                 if (moveDirection != new Vector3(0, 0, 0))
                                 {
                                     effectData.rotation = Util.QuaternionSafeLookRotation(moveDirection);
-                                    hasEffectiveAuthority = true;
+                                    rotationSet = true;
                                 }
                             }
                             // Falls back to the body's facing when there is no motor or the body
                             // is standing still.
-                            if (!hasEffectiveAuthority)
+                            if (!rotationSet)
                                 effectData.rotation = attackerBody.transform.rotation;
                             EffectManager.SpawnEffect(LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/MoveSpeedOnKillActivate"), effectData, transmit: true);
                         }
@@ -119,8 +119,8 @@ namespace VanillaItemTweaks.Uncommon
                     // stack and returns it for get_inventory.
                     c.EmitDelegate<Func<CharacterMaster, CharacterMaster>>((master) =>
                     {
-                        int smsInventoryCount = master.inventory.GetItemCountEffective(DLC1Content.Items.MoveSpeedOnKill);
-                        if (smsInventoryCount > 0)
+                        int harpoonCount = master.inventory.GetItemCountEffective(DLC1Content.Items.MoveSpeedOnKill);
+                        if (harpoonCount > 0)
                         {
                             CharacterBody.TimedBuff preexistingHarpoonBuff = null;
                             CharacterBody characterBody = master.GetBody();

@@ -20,7 +20,7 @@ namespace VanillaItemTweaks.Uncommon
 
         public static void TryInit(ConfigFile configFile)
         {
-            var sayIgnitionTankBuff = configFile.Bind<bool>(
+            var enabled = configFile.Bind<bool>(
                 "Ignition Tank Buff",
                 "Enable Ignition Tank Buff",
                 true,
@@ -33,7 +33,7 @@ namespace VanillaItemTweaks.Uncommon
                 "Ignition Tank applies DOT stacks X (+X per stack) extra times.").Value;
 
             // If the setting is disabled, no hooks or text changes are applied.
-            if (sayIgnitionTankBuff) Init();
+            if (enabled) Init();
         }
 
         public static void Init()

@@ -114,14 +114,14 @@ namespace VanillaItemTweaks.Uncommon
                     UpgradeExistingBurns(victimObject, attackerBody);
                     // 1 + 3 per tank, so 1 tank gives 4 and 2 tanks give 7. With base 15 and 1
                     // tank, totalDamage is 60.
-                    float removedMul = 1f + 3 * ignitionTankCount;
+                    float burnDamageMul = 1f + 3 * ignitionTankCount;
                     InflictDotInfo inflictDotInfo = new InflictDotInfo
                     {
                         victimObject = victimObject,
                         attackerObject = attackerBody.gameObject,
-                        totalDamage = new float?(sharedBaseDamage * removedMul),
+                        totalDamage = new float?(sharedBaseDamage * burnDamageMul),
                         dotIndex = DotController.DotIndex.StrongerBurn,
-                        damageMultiplier = removedMul
+                        damageMultiplier = burnDamageMul
                     };
                     DotController.InflictDot(ref inflictDotInfo);
                 }
@@ -151,14 +151,14 @@ namespace VanillaItemTweaks.Uncommon
                 if (applicableDots.Contains(dotController.dotStackList[i].dotIndex))
                 {
                     DotController.DotStack preUpgrade = dotController.dotStackList[i];
-                    float removedMul = 1f + 3 * ignitionTankCount;
+                    float burnDamageMul = 1f + 3 * ignitionTankCount;
                     InflictDotInfo inflictDotInfo = new InflictDotInfo
                     {
                         victimObject = victim,
                         attackerObject = attacker.gameObject,
-                        totalDamage = new float?(preUpgrade.damage / preUpgrade.dotDef.interval * preUpgrade.timer * removedMul),
+                        totalDamage = new float?(preUpgrade.damage / preUpgrade.dotDef.interval * preUpgrade.timer * burnDamageMul),
                         dotIndex = DotController.DotIndex.StrongerBurn,
-                        damageMultiplier = removedMul
+                        damageMultiplier = burnDamageMul
                     };
                     _logger.LogInfo("Stack damage: " + preUpgrade.damage + ", totalDamage: " + inflictDotInfo.totalDamage);
                     _logger.LogInfo("Burn upgraded at i = " + i + "with timer: " + preUpgrade.timer + " and duration: " + preUpgrade.totalDuration + " and new duration: " + inflictDotInfo.duration);

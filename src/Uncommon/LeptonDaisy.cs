@@ -46,7 +46,7 @@ namespace VanillaItemTweaks.Uncommon {
         public static float _cooldown;
         static float _healFrac;
         static bool _cleanseDebuff;
-        static bool _cleanseProjecties;
+        static bool _cleanseProjectiles;
         static bool _cleanseCooldown;
 
         static Log _logger = new Log(nameof(LeptonDaisyRework));
@@ -62,7 +62,7 @@ namespace VanillaItemTweaks.Uncommon {
             _cooldown = cooldown;
             _healFrac = healFrac;
             _cleanseDebuff = cleanseDebuff;
-            _cleanseProjecties = cleanseProjectiles;
+            _cleanseProjectiles = cleanseProjectiles;
             _cleanseCooldown = cleanseCooldown;
 
             try {
@@ -79,7 +79,7 @@ namespace VanillaItemTweaks.Uncommon {
                         cursor.Index += 3;
                         cursor.Emit(OpCodes.Ldloc_2);
                         cursor.EmitDelegate<Action<HealthComponent>>((healthComponent) => {
-                            CleanseSystem.CleanseBodyServer(healthComponent.body, _cleanseDebuff, false, _cleanseCooldown, _cleanseDebuff, _cleanseDebuff, _cleanseProjecties);
+                            CleanseSystem.CleanseBodyServer(healthComponent.body, _cleanseDebuff, false, _cleanseCooldown, _cleanseDebuff, _cleanseDebuff, _cleanseProjectiles);
                         });
                     }
                 };

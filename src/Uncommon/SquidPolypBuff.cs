@@ -21,7 +21,7 @@ namespace VanillaItemTweaks.Uncommon
             Weaken
         }
         private static Log _logger = new Log("SquidPolypBuff");
-        private static BuffDef _debuffType;
+        private static BuffDef _buffDef;
         private static DebuffType _debuffTypeEnum;
 
         public static void TryInit(ConfigFile configFile)
@@ -89,7 +89,7 @@ namespace VanillaItemTweaks.Uncommon
                 // set once it exists.
                 RoR2Application.onLoad += delegate
                 {
-                    _debuffType = GetBuffDef(_debuffTypeEnum);
+                    _buffDef = GetBuffDef(_debuffTypeEnum);
                     UpdateText();
                 };
                 IL.RoR2.Orbs.SquidOrb.OnArrival += (il) =>
@@ -108,7 +108,7 @@ namespace VanillaItemTweaks.Uncommon
                     {
                         // Each orb arrival applies the debuff for 2 seconds. A HealthComponent
                         // without a body is skipped by the null-conditional.
-                        healthComponent.body?.AddTimedBuff(_debuffType, 2f);
+                        healthComponent.body?.AddTimedBuff(_buffDef, 2f);
                     });
                 };
                 _logger.LogInfo("Added Squid Polyp Buff");
@@ -123,7 +123,7 @@ namespace VanillaItemTweaks.Uncommon
         {
             // Only the debuff name is tuned here; the attack speed and duration figures stay fixed
             // text.
-            LanguageAPI.Add("ITEM_SQUIDTURRET_DESC", "Activating an interactable summons a Squid Turret that attacks nearby enemies at <style=cIsHealing>100%</style> <style=cStack>(+100% per stack)</style> attack speed and applies " + GetBuffDefString(_debuffType) + ". Lasts <style=cIsUtility>30</style> seconds.");
+            LanguageAPI.Add("ITEM_SQUIDTURRET_DESC", "Activating an interactable summons a Squid Turret that attacks nearby enemies at <style=cIsHealing>100%</style> <style=cStack>(+100% per stack)</style> attack speed and applies " + GetBuffDefString(_buffDef) + ". Lasts <style=cIsUtility>30</style> seconds.");
         }
     }
 }
