@@ -172,7 +172,7 @@ namespace VanillaItemTweaks.Lunar
                 // A misfire still consumes one equipment charge.
                 inventory.DeductEquipmentCharges(ref equipmentLocation, 1);
                 equipSlot.UpdateInventory();    //MP sync
-                EntitySoundManager.EmitSoundServer((AkEventIdArg)(uint)3511464432, equipSlot.characterBody.gameObject);   //blip sound effect (fail)
+                EntitySoundManager.EmitSoundServer((AkEventIdArg)3511464432, equipSlot.characterBody.gameObject);   //blip sound effect (fail)
                 return false;
             }
 

@@ -112,8 +112,6 @@ namespace VanillaItemTweaks.Uncommon
                     c.Emit(OpCodes.Ldarg_2); // GameObject obj
                     c.EmitDelegate<Action<DamageInfo, GameObject>>((dmgInfo, obj) =>
                     {
-                        CharacterBody component = obj.GetComponent<CharacterBody>();
-
                         int deathMarkCount = dmgInfo.attacker.GetComponent<CharacterBody>().inventory.GetItemCountEffective(RoR2Content.Items.DeathMark);
                         if (deathMarkCount <= 0)
                         {

@@ -119,7 +119,7 @@ namespace VanillaItemTweaks.Uncommon
                     {
                         victimObject = victimObject,
                         attackerObject = attackerBody.gameObject,
-                        totalDamage = new float?(sharedBaseDamage * burnDamageMul),
+                        totalDamage = sharedBaseDamage * burnDamageMul,
                         dotIndex = DotController.DotIndex.StrongerBurn,
                         damageMultiplier = burnDamageMul
                     };
@@ -156,7 +156,7 @@ namespace VanillaItemTweaks.Uncommon
                     {
                         victimObject = victim,
                         attackerObject = attacker.gameObject,
-                        totalDamage = new float?(preUpgrade.damage / preUpgrade.dotDef.interval * preUpgrade.timer * burnDamageMul),
+                        totalDamage = preUpgrade.damage / preUpgrade.dotDef.interval * preUpgrade.timer * burnDamageMul,
                         dotIndex = DotController.DotIndex.StrongerBurn,
                         damageMultiplier = burnDamageMul
                     };

@@ -57,7 +57,6 @@ namespace VanillaItemTweaks.Uncommon
             if (Util.GetItemCountForTeam(TeamIndex.Player, RoR2Content.Items.TPHealingNova.itemIndex, false, false) > 0)
             {
                 GameObject pulse = GameObject.Instantiate<GameObject>(TeleporterHealNovaGeneratorMain.pulsePrefab, _arenaPosition, _obj.transform.rotation, _obj.transform);
-                TeleporterHealNovaPulse healNovaPulse = pulse.GetComponent<TeleporterHealNovaPulse>();
                 pulse.GetComponent<TeamFilter>().teamIndex = TeamIndex.Player;
                 NetworkServer.Spawn(pulse);
             }
