@@ -86,7 +86,7 @@ namespace VanillaItemTweaks.Uncommon
                             if (characterMotor)
                             {
                                 Vector3 moveDirection = characterMotor.moveDirection;
-                                if (moveDirection != new Vector3(0, 0, 0))
+                                if (moveDirection != Vector3.zero)
                                 {
                                     effectData.rotation = Util.QuaternionSafeLookRotation(moveDirection);
                                     rotationSet = true;

@@ -101,7 +101,7 @@ namespace VanillaItemTweaks.Uncommon
             {
                 origin = corePosition,
                 scale = sphereRadius,
-                rotation = new Quaternion(0f, 0f, 0f, 1f)
+                rotation = Quaternion.identity
             }, true);
             for (int i = 0; i < GlobalEventManager.igniteOnKillHurtBoxBuffer.Count; i++)
             {
