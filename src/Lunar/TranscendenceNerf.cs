@@ -14,7 +14,7 @@ namespace VanillaItemTweaks.Lunar
     public static class TranscendenceNerf
     {
         private static float _healthBoost;
-        private static float _regenSlow;
+        private static float _regenKept;
         private static Log _logger = new Log("TranscendenceNerf");
 
         public static void TryInit(ConfigFile configFile)
@@ -22,7 +22,7 @@ namespace VanillaItemTweaks.Lunar
             bool enabled = configFile.Bind<bool>("Transcendence Nerf", "Enable Transcendence Nerf", true, "Transcendence shields regen slower with each stack.").Value;
             _healthBoost =  configFile.Bind<float>("Transcendence Nerf", "Transcendence Health Boost", 50f, "Transcsendence boost health X%. Default: 50.0. Vanilla: 50.0 (but lower per stack).").Value / 100f;
             // Stored as the fraction of regen kept per stack, so the default 75 gives 0.25.
-            _regenSlow = 1f - (configFile.Bind<float>("Transcendence Nerf", "Transcendence Regen Slow", 75f, "Transcendence causes shields to regenerate X% slower. Default: 75.0. Vanilla: 0.0.").Value / 100f);
+            _regenKept = 1f - (configFile.Bind<float>("Transcendence Nerf", "Transcendence Regen Slow", 75f, "Transcendence causes shields to regenerate X% slower. Default: 75.0. Vanilla: 0.0.").Value / 100f);
 
             if(enabled)
             {
@@ -46,7 +46,7 @@ namespace VanillaItemTweaks.Lunar
                     // instructions are removed. The HealthComponent is left on the stack for the
                     // delegate, which pushes the regen amount in place of the removed expression.
                     cursor.RemoveRange(4);    //remove 0.5f * (cb.maxHealth - 1), and leave cb.maxHealth for our delegate
-                    // Regen is half of max shield times _regenSlow per stack. With no stacks the
+                    // Regen is half of max shield times _regenKept per stack. With no stacks the
                     // factor is 1. With 0.25 and 2 stacks it is 0.5 * 0.0625 = 0.03125 of max
                     // shield.
                     cursor.EmitDelegate<System.Func<HealthComponent, float>>((healthComp) =>    //replace with new delegate
@@ -57,7 +57,7 @@ namespace VanillaItemTweaks.Lunar
                         //determine count of Transcendence in inventory
                         int itemCount = inventory?.GetItemCountEffective(RoR2Content.Items.ShieldOnly) ?? 0;
                         //return modified regen rate
-                        return characterBody.maxShield * 0.5f * Mathf.Pow(_regenSlow, itemCount);
+                        return characterBody.maxShield * 0.5f * Mathf.Pow(_regenKept, itemCount);
                     });
                 };
                 IL.RoR2.GlobalEventManager.OnCharacterHitGroundServer += (il) =>
@@ -104,10 +104,10 @@ namespace VanillaItemTweaks.Lunar
 
         private static void UpdateText()
         {
-            // Regen slowdown is printed as a percent, so _regenSlow 0.25 shows as 75%.
+            // Regen slowdown is printed as a percent, so _regenKept 0.25 shows as 75%.
             LanguageAPI.Add("ITEM_SHIELDONLY_DESC", "<style=cIsHealing>Convert</style> all but <style=cIsHealing>1 health</style> into <style=cIsHealing>regenerating shields</style>. <style=cIsHealing>Gain " +
                 (_healthBoost * 100f) + "%</style> <style=cStack>(+" + (_healthBoost * 100f) + "% per stack)</style> <style=cIsHealing>maximum health</style>. Shields regenerate <style=cIsHealing>" +
-                    (100f - (_regenSlow * 100f)) + "%</style> <style=cStack>(+" + (100f - (_regenSlow * 100f)) + "% per stack)</style> slower.");
+                    (100f - (_regenKept * 100f)) + "%</style> <style=cStack>(+" + (100f - (_regenKept * 100f)) + "% per stack)</style> slower.");
             LanguageAPI.Add("ITEM_SHIELDONLY_PICKUP", "Increases health and converts it all into shields, <style=cDeath>BUT shields regen slower.</style>");
         }
     }
