@@ -67,22 +67,7 @@ namespace VanillaItemTweaks.Uncommon {
 
             try {
                 // add debuff cleansing
-                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.HealPulse.Update += (il) => {
-                    var cursor = new ILCursor(il);
-                    // Assumes local 2 holds the HealthComponent being healed, three instructions
-                    // past this match. If the vanilla locals shift, the delegate receives the
-                    // wrong value.
-                    if (!cursor.TryGotoNext(x => x.MatchLdarg(out _), x => x.MatchLdloc(out _))) {
-                        _logger.LogInstrNotFound(il);
-                    }
-                    else {
-                        cursor.Index += 3;
-                        cursor.Emit(OpCodes.Ldloc_2);
-                        cursor.EmitDelegate<Action<HealthComponent>>((healthComponent) => {
-                            CleanseSystem.CleanseBodyServer(healthComponent.body, _cleanseDebuff, false, _cleanseCooldown, _cleanseDebuff, _cleanseDebuff, _cleanseProjectiles);
-                        });
-                    }
-                };
+                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.HealPulse.Update += (il) => AddCleanse(il, _logger, _cleanseDebuff, _cleanseCooldown, _cleanseProjectiles);
 
                 // remove healthfraction check for pulsing
                 IL.RoR2.HoldoutZoneController.UpdateHealingNovas += (il) => {
@@ -236,6 +221,26 @@ namespace VanillaItemTweaks.Uncommon {
             }
         }
 
+        /// <summary>
+        /// Cleanses each body a heal pulse heals, with the given settings. LeptonDaisyBuff uses it too.
+        /// </summary>
+        internal static void AddCleanse(ILContext il, Log logger, bool cleanseDebuff, bool cleanseCooldown, bool cleanseProjectiles) {
+            var cursor = new ILCursor(il);
+            // Assumes local 2 holds the HealthComponent being healed, three instructions
+            // past this match. If the vanilla locals shift, the delegate receives the
+            // wrong value.
+            if (!cursor.TryGotoNext(x => x.MatchLdarg(out _), x => x.MatchLdloc(out _))) {
+                logger.LogInstrNotFound(il);
+            }
+            else {
+                cursor.Index += 3;
+                cursor.Emit(OpCodes.Ldloc_2);
+                cursor.EmitDelegate<Action<HealthComponent>>((healthComponent) => {
+                    CleanseSystem.CleanseBodyServer(healthComponent.body, cleanseDebuff, false, cleanseCooldown, cleanseDebuff, cleanseDebuff, cleanseProjectiles);
+                });
+            }
+        }
+
         static void UpdateText() {
             // With 0.25 and 30 this reads "25% (+25% per stack) ... every 30 seconds".
             LanguageAPI.Add("ITEM_TPHEALINGNOVA_DESC", $"Release a <style=cIsHealing>healing nova</style> during holdout zones and boss fights, <style=cIsHealing>cleansing</style> and <style=cIsHealing>healing</style> all nearby allies for <style=cIsHealing>{_healFrac * 100}%</style> <style=cStack>(+{_healFrac * 100}% per stack)</style> of their maximum health every {_cooldown} seconds.");
@@ -294,20 +299,8 @@ namespace VanillaItemTweaks.Uncommon {
                     }
                 };
 
-                // add debuff cleansing, at the place the rework's hook uses
-                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.HealPulse.Update += (il) => {
-                    var cursor = new ILCursor(il);
-                    if (!cursor.TryGotoNext(x => x.MatchLdarg(out _), x => x.MatchLdloc(out _))) {
-                        _logger.LogInstrNotFound(il);
-                    }
-                    else {
-                        cursor.Index += 3;
-                        cursor.Emit(OpCodes.Ldloc_2);
-                        cursor.EmitDelegate<Action<HealthComponent>>((healthComponent) => {
-                            CleanseSystem.CleanseBodyServer(healthComponent.body, _cleanseDebuff, false, _cleanseCooldown, _cleanseDebuff, _cleanseDebuff, _cleanseProjectiles);
-                        });
-                    }
-                };
+                // add debuff cleansing, through the rework's hook
+                IL.EntityStates.TeleporterHealNovaController.TeleporterHealNovaPulse.HealPulse.Update += (il) => LeptonDaisyRework.AddCleanse(il, _logger, _cleanseDebuff, _cleanseCooldown, _cleanseProjectiles);
 
                 UpdateText();
                 _logger.LogInfo("Added Lepton Daisy Buff");
